@@ -1,6 +1,7 @@
 using BepInEx.Configuration;
 using Peak.Afflictions;
 using PeakBlackjack.Config;
+using PeakBlackjack.Table;
 using UnityEngine;
 
 namespace PeakBlackjack

@@ -1,6 +1,7 @@
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
+using PeakBlackjack.Config;
 using PeakBlackjack.Localization;
 using PeakBlackjack.Net;
 using PeakBlackjack.Placement;

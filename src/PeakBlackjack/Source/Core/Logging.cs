@@ -1,3 +1,5 @@
+using PeakBlackjack.Config;
+
 namespace PeakBlackjack;
 
 internal static class BlackjackLog
