@@ -107,8 +107,6 @@ namespace UnityEngine
         internal GameObject Root => transform.parent != null ? transform.parent.gameObject.Root : this;
         /// <summary>Szene der Wurzel; Prefabs aus dem Bundle haben keine (Name null).</summary>
         public Scene scene => Root.scene0;
-        public GameObject gameObject => this;
-        public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => _active = value;
 
