@@ -5,6 +5,7 @@ using PeakBlackjack.Table;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
+using UnityEngine.Audio;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
 
@@ -17,8 +18,18 @@ static class Host
     public static readonly StringWriter Log = new();
     static readonly List<GameObject> Kept = new();
     public static Character Me;
+    /// <summary>Die SFX-Gruppe des Spiels (wie im Beispiel: ein Mischer mit "SFXVolume").</summary>
+    public static readonly AudioMixerGroup Sfx;
 
-    static Host() => Console.SetOut(Log);
+    static Host()
+    {
+        Console.SetOut(Log);
+        // Ein Material der Spielszene mit PEAKs Shader; PeakStyle sucht nur einmal je Prozess.
+        new Material(Shader.Find("W/Peak_Standard")) { name = "Airport_Kiosk" };
+        var mixer = new AudioMixer("MasterMixer");
+        mixer.SetFloat("SFXVolume", 0f);
+        Sfx = new AudioMixerGroup(mixer, "SFX");
+    }
 
     /// <summary>Neue Welt: Plug-in laden (cfg null = keine Datei), Spielfigur, Kamera, Interaktion, Szene.</summary>
     public static void Start(string scene, string cfg = "")
@@ -35,6 +46,7 @@ static class Host
         Me = Keep("Scout").AddComponent<Character>();
         Keep("MainCamera").AddComponent<MainCamera>();
         Keep("Interaction").AddComponent<Interaction>();
+        Keep("SFX_Player").AddComponent<SFX_Player>().defaultMixerGroup = Sfx;
         SceneManager.LoadScene(scene);
         EngineLoop.Run(0.1f);
     }

@@ -203,4 +203,93 @@ public class JobTests
         EngineLoop.Frame(0.02f);
         Assert.Equal(2f, Interaction.instance.distance);
     }
+
+    [Fact]
+    public void TableInGameLook()
+    {
+        Host.Start("Airport");
+        var mats = Host.Table.transform.Find("Body").GetComponent<Renderer>().sharedMaterials;
+        Assert.Equal(new[] { "PeakBlackjack_Body", "PeakBlackjack_Trim" }, mats.Select(m => m.name));
+        Assert.All(mats, m => Assert.Equal("W/Peak_Standard", m.shader.name));
+
+        foreach (var m in mats) UnityEngine.Object.Destroy(m);   // Cache je Prozess: neu bauen lassen
+        Host.Start("Airport", "[Visuals]\nPeakShader = false\n");
+        mats = Host.Table.transform.Find("Body").GetComponent<Renderer>().sharedMaterials;
+        Assert.Equal(new[] { "PeakBlackjack_Body_URP", "PeakBlackjack_Trim_URP" }, mats.Select(m => m.name));
+        foreach (var m in mats) UnityEngine.Object.Destroy(m);
+    }
+
+    [Fact]
+    public void DealerSpot()
+    {
+        Host.Start("Airport");
+        var t = Host.Table;
+        var dealer = Host.Spot("DealerSpot");
+        Assert.False(dealer.IsInteractible(Host.Me));
+        Host.Use("Seat_0_Bet");
+        t.ApplyDeal(Host.PlainSeed);
+        Assert.True(Host.Until(() => t.IsMyTurn(0), 3f));
+        Assert.True(dealer.IsInteractible(Host.Me));
+        Assert.Equal("Dealer shows " + BlackjackRules.ValueText(t.DealerCards.Take(1).ToList()), dealer.GetInteractionText());
+        Host.Use("Seat_0_Bet");   // stehen: der Dealer deckt auf
+        Assert.True(Host.Until(() => t.HoleRevealed, 2f));
+        Assert.Equal("Dealer: " + BlackjackRules.ValueText(t.DealerCards), dealer.GetInteractionText());
+    }
+
+    [Fact]
+    public void TableSound()
+    {
+        Host.Start("Airport");
+        var t = Host.Table;
+        Assert.Same(Host.Sfx, t.Audio.outputAudioMixerGroup);
+        Assert.Same(Host.Sfx, t.AmbientAudio.outputAudioMixerGroup);
+        Assert.Same(BlackjackAudio.Attract, t.AmbientAudio.clip);
+        Assert.True(t.AmbientAudio.isPlaying);
+        EngineLoop.Run(0.3f);
+        Assert.Equal(0.1f, t.AmbientAudio.volume, 4);
+        Host.Use("Seat_0_Bet");
+        EngineLoop.Run(0.3f);
+        Assert.Equal(0f, t.AmbientAudio.volume);
+    }
+
+    [Fact]
+    public void LightsAndEffectsByOutcome()
+    {
+        int SeedWhere(bool seat, bool dealer) => Enumerable.Range(1, 2000).First(s =>
+        {
+            var c = BlackjackRules.Shoe(s);
+            return BlackjackRules.IsBlackjack(new[] { c[0], c[2] }) == seat && BlackjackRules.IsBlackjack(new[] { c[1], c[3] }) == dealer;
+        });
+        Host.Start("Airport");
+        var t = Host.Table;
+        var fx = new[] { t.FxCoins, t.FxConfetti, t.FxRays, t.FxSparkle };
+        Host.Use("Seat_0_Bet");
+        t.ApplyDeal(SeedWhere(true, false));
+        Assert.True(Host.Until(() => t.State == State.Result, 10f));
+        Assert.Equal(SeatOutcome.Blackjack, t.Seats[0].Outcome);
+        Assert.All(fx, f => Assert.True(f.isPlaying, f.name));
+        Assert.True(Host.Until(() => t.Lights.All(l => l.sharedMaterial == t.LightBright), 1f));
+
+        Assert.True(Host.Until(() => t.State == State.Idle, 12f));
+        Host.Use("Seat_0_Bet");
+        t.ApplyDeal(SeedWhere(false, true));
+        Assert.True(Host.Until(() => t.MarqueeLight.color.b > 0.6f && t.MarqueeLight.color.g < 0.5f, 6f));   // Fluchfarbe
+        Assert.Equal(SeatOutcome.DealerBlackjack, t.Seats[0].Outcome);
+    }
+
+    [Fact]
+    public void DeveloperCalls()
+    {
+        Host.Start("Title");
+        var t = TablePlacer.CreateAdHoc(new Vector3(5f, 0f, 5f), Quaternion.identity, false);
+        Assert.True(t.Id >= 10000);
+        Assert.Same(t, Assert.Single(TablePlacer.All));
+        Assert.Same(t, BlackjackTable.Registry[t.Id]);
+        Host.Use("Seat_0_Bet");
+        Assert.Equal(1, t.Seats[0].Chips);
+        Assert.Equal("new AirportSpot(-3.00f, 0.55f, 81.67f, 270f),", TablePlacer.SpotLine(new Vector3(-3f, 0.55f, 81.67f), -90f));
+        TablePlacer.Remove(t);
+        Assert.Empty(TablePlacer.All);
+        Assert.False(BlackjackTable.Registry.ContainsKey(t.Id));
+    }
 }
