@@ -101,9 +101,12 @@ static class Host
     }
 
     /// <summary>Seed fuer einen Platz: Hand unter 10 (ist am Zug, eine Karte bleibt unter 21), Dealer ohne Blackjack.</summary>
-    public static int PlainSeed => Enumerable.Range(1, 500).First(s =>
+    public static int PlainSeed => SeedWhere((seat, dealer) => BlackjackRules.HandValue(seat) < 10 && !BlackjackRules.IsBlackjack(dealer));
+
+    /// <summary>Erster Seed, dessen erste Karten (ein Platz: 0 und 2, Dealer: 1 und 3) die Bedingung erfuellen.</summary>
+    public static int SeedWhere(Func<byte[], byte[], bool> hands) => Enumerable.Range(1, 2000).First(s =>
     {
         var c = BlackjackRules.Shoe(s);
-        return BlackjackRules.HandValue(new[] { c[0], c[2] }) < 10 && !BlackjackRules.IsBlackjack(new[] { c[1], c[3] });
+        return hands(new[] { c[0], c[2] }, new[] { c[1], c[3] });
     });
 }

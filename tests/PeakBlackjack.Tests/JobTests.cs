@@ -255,16 +255,11 @@ public class JobTests
     [Fact]
     public void LightsAndEffectsByOutcome()
     {
-        int SeedWhere(bool seat, bool dealer) => Enumerable.Range(1, 2000).First(s =>
-        {
-            var c = BlackjackRules.Shoe(s);
-            return BlackjackRules.IsBlackjack(new[] { c[0], c[2] }) == seat && BlackjackRules.IsBlackjack(new[] { c[1], c[3] }) == dealer;
-        });
         Host.Start("Airport");
         var t = Host.Table;
         var fx = new[] { t.FxCoins, t.FxConfetti, t.FxRays, t.FxSparkle };
         Host.Use("Seat_0_Bet");
-        t.ApplyDeal(SeedWhere(true, false));
+        t.ApplyDeal(Host.SeedWhere((seat, dealer) => BlackjackRules.IsBlackjack(seat) && !BlackjackRules.IsBlackjack(dealer)));
         Assert.True(Host.Until(() => t.State == State.Result, 10f));
         Assert.Equal(SeatOutcome.Blackjack, t.Seats[0].Outcome);
         Assert.All(fx, f => Assert.True(f.isPlaying, f.name));
@@ -272,7 +267,7 @@ public class JobTests
 
         Assert.True(Host.Until(() => t.State == State.Idle, 12f));
         Host.Use("Seat_0_Bet");
-        t.ApplyDeal(SeedWhere(false, true));
+        t.ApplyDeal(Host.SeedWhere((seat, dealer) => !BlackjackRules.IsBlackjack(seat) && BlackjackRules.IsBlackjack(dealer)));
         Assert.True(Host.Until(() => t.MarqueeLight.color.b > 0.6f && t.MarqueeLight.color.g < 0.5f, 6f));   // Fluchfarbe
         Assert.Equal(SeatOutcome.DealerBlackjack, t.Seats[0].Outcome);
     }
