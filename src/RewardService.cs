@@ -120,7 +120,7 @@ namespace PeakBlackjack
         {
             var character = Character.localCharacter;
             int net = BlackjackRules.Payout(outcome, stake);
-            netPercent = Mathf.RoundToInt(net * ChipFraction * 100f);
+            netPercent = Mathf.RoundToInt((net - stake) * ChipFraction * 100f);
             if (airport) return OutcomeOf(outcome);
             if (character == null) return OutcomeOf(outcome);
 

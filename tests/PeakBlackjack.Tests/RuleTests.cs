@@ -79,7 +79,7 @@ public class RuleTests
         Assert.Equal(0.015f, RewardService.Pending, 4);
 
         RewardService.Settle(Blackjack, 1, false, false, out int pct);   // +3 % verrechnet zuerst den offenen Rest
-        Assert.Equal(3, pct);
+        Assert.Equal(2, pct);                     // netto: 3 % zurueck, 1 % Einsatz
         Assert.Equal(0.025f, Host.Injury, 4);
         RewardService.Settle(Win, 1, false, false, out _);
         Assert.Equal(0f, Host.Injury, 4);
@@ -116,9 +116,13 @@ public class RuleTests
         var a = Host.Me.refs.afflictions;
         Assert.Equal(RoundOutcome.Cursed, RewardService.Settle(DealerBlackjack, 5, false, true, out _));
         Assert.Equal(RoundOutcome.Win, RewardService.Settle(Win, 2, false, true, out int pct));
-        Assert.Equal(4, pct);
+        Assert.Equal(2, pct);
+        Assert.Equal(RoundOutcome.Lose, RewardService.Settle(Lose, 2, false, true, out pct));
+        Assert.Equal(-2, pct);                    // Verlust ist negativ
         Assert.Equal(0f, a.statusSum);             // Flughafen: nichts angewendet
         Assert.Empty(a.afflictionList);
+        Assert.Equal(RoundOutcome.Push, RewardService.Settle(Push, 2, false, false, out pct));   // Einsatz zurueck, kein Verlust
+        Assert.Equal(0, pct);
 
         RewardService.Settle(DealerBlackjack, 5, false, false, out _);
         Assert.Equal(0.15f, Host.Status(Curse), 4);
