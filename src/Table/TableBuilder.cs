@@ -105,7 +105,7 @@ public static class TableBuilder
         bj.FxConfetti = FindFx(root, "FX_Confetti");
         bj.FxRays = FindFx(root, "FX_Rays");
         bj.FxSparkle = FindFx(root, "FX_Sparkle");
-        for (int i = 0; i < 5; i++)
+        for (int i = 0; i < BlackjackRules.Seats; i++)
         {
             bj.BetSpots[i] = Require(root, $"BetSpot_{i}");
             bj.HandSpots[i] = Require(root, $"HandSpot_{i}");
@@ -123,7 +123,7 @@ public static class TableBuilder
         bodyCollider.size = new Vector3(1.9f, TableTop, 1.1f);
 
         // ------------------------------------------------------------------ hit zones
-        for (int i = 0; i < 5; i++)
+        for (int i = 0; i < BlackjackRules.Seats; i++)
         {
             var spot = Spot(root, $"Seat_{i}_Bet", bj.BetSpots[i].localPosition, new Vector2(0.11f, 0.11f), out var betHi).AddComponent<SeatSpot>();
             spot.Table = bj;

@@ -62,8 +62,8 @@ namespace PeakBlackjack.Table
         public GameObject CardPrefab;
         public Material ChipMaterial;
         [Header("Geometrie (aus den Meshes abgelesen)")]
-        public Transform[] BetSpots = new Transform[5];
-        public Transform[] HandSpots = new Transform[5];
+        public Transform[] BetSpots = new Transform[BlackjackRules.Seats];
+        public Transform[] HandSpots = new Transform[BlackjackRules.Seats];
         public Transform DealerHand;
         public Transform ShoeAnchor;
 
@@ -93,7 +93,7 @@ namespace PeakBlackjack.Table
         private float _marqueeLightBase = 1.2f;
         private Color _marqueeLightColor = Color.white;
 
-        public readonly Seat[] Seats = new Seat[5];
+        public readonly Seat[] Seats = new Seat[BlackjackRules.Seats];
         public readonly List<byte> DealerCards = new List<byte>();
         private readonly List<GameObject> _dealerCardObjects = new List<GameObject>();
         private GameObject _holeCard;
@@ -266,12 +266,12 @@ namespace PeakBlackjack.Table
             {
                 State = TableState.Betting;
                 float betting = Plugin.BettingSeconds != null ? Plugin.BettingSeconds.Value : 15f;
-                _betsCloseAt = Time.time + Mathf.Max(5f, betting);
+                _betsCloseAt = Time.time + Mathf.Max(MinSecondsAfterBet, betting);
                 _lastShownSeconds = -1;
             }
-            else if (_betsCloseAt - Time.time < 5f)
+            else if (_betsCloseAt - Time.time < MinSecondsAfterBet)
             {
-                _betsCloseAt = Time.time + 5f;   // spaete Einwuerfe kriegen noch Zeit zum Setzen
+                _betsCloseAt = Time.time + MinSecondsAfterBet;   // spaete Einwuerfe kriegen noch Zeit zum Setzen
             }
             BlackjackLog.Debug($"[Bet] {s.Name} (Actor {actor}) hat {s.Chips} Chip(s) auf Platz {seat}.");
         }
