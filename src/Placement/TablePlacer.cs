@@ -136,7 +136,7 @@ public static class TablePlacer
         {
             // FNV-1a
             int h = (int)2166136261;
-            foreach (char c in text) h = unchecked(h ^ c) * 16777619;
+            foreach (char c in text) h = (h ^ c) * 16777619;
             return h;
         }
     }

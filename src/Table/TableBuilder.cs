@@ -202,7 +202,7 @@ public static class TableBuilder
         box.size = new Vector3(size.x, 0.04f, size.y);
 
         // highlight strip
-        var hl = UnityEngine.GameObject.CreatePrimitive(PrimitiveType.Cube);
+        var hl = GameObject.CreatePrimitive(PrimitiveType.Cube);
         hl.name = name + "_Highlight";
         var col = hl.GetComponent<Collider>();
         if (col != null) UnityEngine.Object.Destroy(col);
@@ -246,9 +246,8 @@ public static class TableBuilder
 
     static Transform Require(GameObject root, string path)
     {
-        var t = root.transform.Find(path)
-                ?? throw new Exception($"'{path}' fehlt im Prefab");
-        return t;
+        return root.transform.Find(path)
+               ?? throw new Exception($"'{path}' fehlt im Prefab");
     }
 
     static ParticleSystem FindFx(GameObject root, string name)

@@ -30,7 +30,7 @@ internal static class BlackjackLog
     {
         if (Plugin.Log == null) return false;
         var configured = Plugin.LogLevel != null
-            ? (BlackjackLogLevel)Plugin.LogLevel.Value
+            ? Plugin.LogLevel.Value
             : BlackjackLogLevel.Info;
         return level <= configured;
     }
