@@ -78,7 +78,7 @@ public static class TableBuilder
         var lampBase = mLamp != null ? mLamp : new Material(Shader.Find("Universal Render Pipeline/Lit"));
         var lampOff = Emissive(lampBase, Glow * 0.35f, Glow * 0.15f);
         var lampOn = Emissive(lampBase, Glow, Glow * 1.6f);
-        var dotBright = Emissive(lampBase, Color.white, Glow * 4f);
+        var lampBright = Emissive(lampBase, Color.white, Glow * 4f);
         foreach (var rend in lamps) rend.sharedMaterial = lampOff;     // alle Lichter aus
         var marqueeLight = root.GetComponentInChildren<Light>(true);
         if (marqueeLight != null) marqueeLight.color = Glow;
@@ -93,7 +93,7 @@ public static class TableBuilder
         bj.Lights = lamps.ToArray();
         bj.LightOff = lampOff;
         bj.LightOn = lampOn;
-        bj.LightBright = dotBright;
+        bj.LightBright = lampBright;
         bj.MarqueeLight = marqueeLight;
 
         // references

@@ -64,11 +64,11 @@ namespace PeakBlackjack.Table
                     ? Loc.T(failReason, seat.Name.ToUpperInvariant())
                     : Loc.T(failReason);
             }
-            var step = RewardService.ChipPercent;
+            var percent = RewardService.ChipPercent;
             if (Table.IsAirport) return Loc.T("interact.bet.free");
             return seat.Chips <= 0
-                ? Loc.T("interact.bet", step)
-                : Loc.T("interact.bet.more", step, seat.Chips * step);
+                ? Loc.T("interact.bet", percent)
+                : Loc.T("interact.bet.more", percent, seat.Chips * percent);
         }
 
         public string GetName()

@@ -64,8 +64,8 @@ public static class BlackjackAudio
                 if (_sfxGroup == null && mixer != null)
                 {
                     // Letzter Versuch: die Master-Gruppe des gefundenen Mischers.
-                    var parent = mixer.FindMatchingGroups("Master");
-                    if (parent != null && parent.Length > 0) _sfxGroup = parent[0];
+                    var masterGroups = mixer.FindMatchingGroups("Master");
+                    if (masterGroups != null && masterGroups.Length > 0) _sfxGroup = masterGroups[0];
                 }
                 if (_sfxGroup != null)
                     BlackjackLog.Info($"[Audio] Ausgabe ueber Mixer-Gruppe '{_sfxGroup.name}' ({_sfxGroup.audioMixer.name}) - folgt Master- und SFX-Regler.");
@@ -102,9 +102,9 @@ public static class BlackjackAudio
     private static AudioMixerGroup? FindSfx(AudioMixer mixer)
     {
         if (mixer == null || !mixer.GetFloat("SFXVolume", out _)) return null;
-        foreach (var gp in new[] { "SFX", "Sfx", "sfx" })
+        foreach (var groupName in new[] { "SFX", "Sfx", "sfx" })
         {
-            var g = mixer.FindMatchingGroups(gp);
+            var g = mixer.FindMatchingGroups(groupName);
             if (g != null && g.Length > 0) return g[0];
         }
         return null;
@@ -201,15 +201,15 @@ public static class BlackjackAudio
     /// </summary>
     public static AudioClip Attract => _attract ??= Build("PeakBlackjack_Attract", 6f, (t, d) =>
     {
-        var ff = new[] { 587.33f, 698.46f, 880f, 1174.7f, 880f, 698.46f, 587.33f, 523.25f,
+        var notes = new[] { 587.33f, 698.46f, 880f, 1174.7f, 880f, 698.46f, 587.33f, 523.25f,
             659.25f, 783.99f, 987.77f, 1318.5f, 987.77f, 783.99f, 659.25f, 493.88f };
         var tone = 0f;
         const float step = 0.18f;
         var i = (int)(t / step);
-        if (i < ff.Length)
+        if (i < notes.Length)
         {
             var l = t - i * step;
-            var f = ff[i];
+            var f = notes[i];
             var v = Mathf.Sin(TWOPI * f * l) + 0.4f * Mathf.Sin(TWOPI * f * 2f * l) + 0.12f * Mathf.Sin(TWOPI * f * 4f * l);
             tone += v / 1.5f * Env(l, 0.004f, 0.03f, 9f) * 0.5f;
         }
@@ -218,10 +218,10 @@ public static class BlackjackAudio
         if (bs >= 0f)
         {
             var j = (int)(bs / step);
-            if (j < ff.Length)
+            if (j < notes.Length)
             {
                 var l = bs - j * step;
-                var f = ff[j] * 0.5f;
+                var f = notes[j] * 0.5f;
                 tone += Mathf.Sin(TWOPI * f * l) * Env(l, 0.005f, 0.05f, 10f) * 0.28f;
             }
         }
@@ -240,8 +240,8 @@ public static class BlackjackAudio
         var l = t - i * noteLength;
         var f = notes[i];
         var v = Mathf.Sin(TWOPI * f * l) + 0.35f * Mathf.Sin(TWOPI * f * 2f * l) + 0.15f * Mathf.Sin(TWOPI * f * 3f * l);
-        var stf = i == notes.Length - 1 ? 0.5f : 0.02f;
-        return v / 1.5f * Env(l, 0.005f, stf, 12f) * gain;
+        var hold = i == notes.Length - 1 ? 0.5f : 0.02f;
+        return v / 1.5f * Env(l, 0.005f, hold, 12f) * gain;
     }
 
     private static AudioClip Build(string name, float seconds, System.Func<float, float, float> generator)
